@@ -21,7 +21,7 @@ namespace QolElements {
         private static bool hooked;
 
         internal static void DoSetup() {
-            if (QLConfig.genesisFallMode.Value != FallMode.Off) {
+            if (QLConfig.genesisFallMode.Value != FallMode.Disabled) {
                 // Component is added to the prefab, so only HUDs instantiated afterwards get it.
                 LegacyResourcesAPI.Load<GameObject>("Prefabs/HUDSimple").AddComponent<FallDamage>();
                 AsyncOperationHandle<HealthBarStyle> asyncOptHB = Addressables.LoadAssetAsync<HealthBarStyle>("RoR2/Base/Common/HUDHealthBar.asset");
@@ -40,7 +40,7 @@ namespace QolElements {
         }
 
         private static void GenesisFallMode_SettingChanged(object sender, EventArgs e) {
-            if (QLConfig.genesisFallMode.Value != FallMode.Off) {
+            if (QLConfig.genesisFallMode.Value != FallMode.Disabled) {
                 GameObject simpleHUD = LegacyResourcesAPI.Load<GameObject>("Prefabs/HUDSimple");
                 if (!simpleHUD.GetComponent<FallDamage>()) { simpleHUD.AddComponent<FallDamage>(); }
                 if (!hooked) {
@@ -50,7 +50,7 @@ namespace QolElements {
                 Debug.Log("Genesis Fall set to "+QLConfig.genesisFallMode.Value.ToString());
             } else {
                 // The hook is removed but the component stays on the prefab; FixedUpdate still
-                // runs and reads the mode each tick.
+                // runs, reads the mode each tick and hides the bar.
                 IL.RoR2.UI.HealthBar.UpdateBarInfos -= HealthBar_UpdateBarInfos;
                 hooked = false;
                 Debug.Log("Genesis Fall disabled");
@@ -97,7 +97,7 @@ namespace QolElements {
 
             if ((QLConfig.genesisFallMode.Value==FallMode.GenesisOnly) && (body?.inventory?.GetItemCount(RoR2Content.Items.NovaOnLowHealth)??0)<=0) { return; }
 
-            if (body!=null && (body.inventory?.GetItemCount(RoR2Content.Items.FallBoots)??0)<=0 && (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage)==0) {
+            if (QLConfig.genesisFallMode.Value!=FallMode.Disabled && body!=null && (body.inventory?.GetItemCount(RoR2Content.Items.FallBoots)??0)<=0 && (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage)==0) {
                 // Casts down from the feet, then up from 300 units below to catch ground surfaces
                 // that only block character hulls; if both miss, no bar is shown.
                 if (!Physics.Raycast(new Ray(body.footPosition, Vector3.down), out RaycastHit hit, 300f, LayerIndex.world.mask | LayerIndex.collideWithCharacterHullOnly.mask, QueryTriggerInteraction.Ignore)

@@ -17,12 +17,12 @@ namespace QolElements
 			// The prefab is loaded synchronously so components can be added before any body spawns
 			// its attachment; every later attachment instance carries them.
 			GameObject vaggy = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/NovaOnLowHealth/VagrantNovaItemBodyAttachment.prefab").WaitForCompletion();
-			if (QLConfig.genesisToggle.Value) 
+			if (GenesisTimer.genesisTextHud.enabled) 
 			{
-				genesisTextHud = new TextHud(QLConfig.genesisPos.Value, QLConfig.genesisFontSize.Value, "genesisTextHud");
+				genesisTextHud = GenesisTimer.genesisTextHud;
 				vaggy.AddComponent<GenesisAddOn>();
 			}
-			if (QLConfig.genesisFallToggle.Value) vaggy.AddComponent<GenesisFall>();
+			if (QLConfig.genesisFallMode.Value != FallMode.Disabled) vaggy.AddComponent<GenesisFall>();
 			// Forces the low-health marker on for any observed body holding the item, after the
 			// game's own bar layout has run.
 			On.RoR2.UI.HealthBar.UpdateBarInfos += (orig, self) =>

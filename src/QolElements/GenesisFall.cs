@@ -36,7 +36,7 @@ namespace QolElements
 		bool fraility = false;
 		internal static void DoSetup(GameObject genesisPrefab)
 		{
-			if (!QLConfig.genesisFallToggle.Value)
+			if (QLConfig.genesisFallMode.Value == FallMode.Disabled)
 				return;
 			genesisPrefab.AddComponent<GenesisFall>();
 			// Keeps the low-health marker visible whenever the body has the item that triggers at
