@@ -36,6 +36,9 @@ namespace UnityEngine
             return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            GameObject.live.Where(g => !g.destroyed).SelectMany(g => g.components.OfType<T>()).ToArray();
+
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             T copy = Instantiate(original);
@@ -123,6 +126,9 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+
+        public T[] GetComponentsInChildren<T>() =>
+            gameObject.components.OfType<T>().Concat(transform.children.SelectMany(c => c.GetComponentsInChildren<T>())).ToArray();
     }
 
     public class Behaviour : Component

@@ -409,12 +409,20 @@ namespace RoR2
         {
             string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) { return; }
-            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .FirstOrDefault(m => string.Equals(m.GetCustomAttribute<ConCommandAttribute>()?.commandName, words[0], StringComparison.OrdinalIgnoreCase));
+            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies().Select(a => FindCommand(a, words[0])).FirstOrDefault(m => m != null);
             if (command == null) { Debug.Log($"\"{words[0]}\" is not a recognized ConCommand or ConVar."); return; }
             command.Invoke(null, new object[] { new ConCommandArgs { userArgs = words.Skip(1).ToList() } });
+        }
+
+        /// <summary>Assemblies whose types cannot all be read are skipped.</summary>
+        private static MethodInfo FindCommand(Assembly assembly, string name)
+        {
+            try
+            {
+                return assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    .FirstOrDefault(m => string.Equals(m.GetCustomAttribute<ConCommandAttribute>()?.commandName, name, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception) { return null; }
         }
     }
 }
