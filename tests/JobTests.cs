@@ -92,6 +92,8 @@ public class JobTests
         Assert.StartsWith("\"<color=#ffe5ACff>13</color>\" at (1200, 550) size 16", host.Shown("text Genesis Timer"));
         host.Do("genesis charge 2", "tick 13");
         Assert.StartsWith("\"<color=#ffe513ff>2.8</color>\"", host.Shown("text Genesis Timer"));
+        host.Do("tick 170");
+        Assert.Matches("^\"<color=#999999F[0-9A-F]>Ready</color>\"", host.Shown("text Genesis Timer"));
         host.Do("genesis detonate 3");
         Assert.Equal(1f, ((EntityStates.VagrantNovaItem.DetonateState)Object().state).duration, 4);
     }
