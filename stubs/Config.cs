@@ -31,7 +31,7 @@ namespace BepInEx.Configuration
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription ?? new ConfigDescription(""));
             entries.Add(entry);
-            if (fileValues.TryGetValue((section, key), out string text)) { entry.Load(text); }
+            if (fileValues.TryGetValue((section, key), out string text) && TryRead(entry, text, out object v)) { entry.Load((T)v); }
             Save();
             return entry;
         }
@@ -45,11 +45,23 @@ namespace BepInEx.Configuration
             {
                 foreach (ConfigEntryBase entry in entries)
                 {
-                    if (fileValues.TryGetValue((entry.Definition.Section, entry.Definition.Key), out string text)) { entry.SetSerializedValue(text); }
+                    if (fileValues.TryGetValue((entry.Definition.Section, entry.Definition.Key), out string text) && TryRead(entry, text, out object v)) { entry.BoxedValue = v; }
                 }
             }
             finally { loading = false; }
             ConfigReloaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>A file value that does not parse is skipped with a warning; the entry keeps its value.</summary>
+        private static bool TryRead(ConfigEntryBase entry, string text, out object value)
+        {
+            try { value = TomlTypeConverter.Read(text, entry.SettingType); return true; }
+            catch (Exception e)
+            {
+                Logging.Logger.CreateLogSource("Config").LogWarning($"Value \"{text}\" of setting \"{entry.Definition.Section}/{entry.Definition.Key}\" could not be read as {entry.SettingType.Name} and is ignored ({e.Message})");
+                value = null;
+                return false;
+            }
         }
 
         private void Read()
@@ -153,7 +165,7 @@ namespace BepInEx.Configuration
         private T Clamp(T v) => Description.AcceptableValues == null ? v : (T)Description.AcceptableValues.Clamp(v);
 
         /// <summary>Value read from the file at Bind: no event.</summary>
-        internal void Load(string text) => value = Clamp((T)TomlTypeConverter.Read(text, typeof(T)));
+        internal void Load(T v) => value = Clamp(v);
 
         public T Value
         {
