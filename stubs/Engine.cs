@@ -149,7 +149,11 @@ namespace UnityEngine
         public Quaternion rotation = Quaternion.identity;
         public Vector3 forward => rotation * new Vector3(0, 0, 1);
 
-        public void Rotate(Vector3 eulers) => rotation = rotation * Quaternion.Euler(eulers.x, eulers.y, eulers.z);
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            Quaternion turn = Quaternion.Euler(eulers.x, eulers.y, eulers.z);
+            rotation = relativeTo == Space.World ? turn * rotation : rotation * turn;
+        }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -213,6 +217,8 @@ namespace UnityEngine
         public static float fixedDeltaTime = 1f / 60f;
         public static float realtimeSinceStartup;
     }
+
+    public enum Space { World, Self }
 
     public enum KeyCode
     {

@@ -36,6 +36,19 @@ public class RuleTests
     }
 
     [Fact]
+    public void FallBar_KeepsTheBarStyleWhenTurnedOnAfterAStartWithItOff()
+    {
+        Host first = new Host();
+        first.Do("edit Genesis Fall/Mode = Disabled");
+        Host host = new Host(dir: first.Dir);
+        host.Do("edit Genesis Fall/Mode = Always", "console qolReloadConfig", "spawn player", "hud open", "set vy -20", "ground 20", "tick 1");
+        Assert.Equal("0.917..1 RGBA(1, 1, 0, 1)", host.Shown("fall bar"));
+        UnityEngine.UI.Image bar = Object.FindObjectsOfType<RoR2.UI.HUD>()[0].healthBar.barContainer.GetComponentsInChildren<UnityEngine.UI.Image>()[0];
+        Assert.NotNull(bar.sprite);
+        Assert.Equal(new Vector2(4, 7), ((RectTransform)bar.transform).sizeDelta);
+    }
+
+    [Fact]
     public void FallBar_CountsFrailtyCursePlatesAndBarrier()
     {
         Host host = new Host();

@@ -43,6 +43,16 @@ namespace QolElements {
             if (QLConfig.genesisFallMode.Value != FallMode.Disabled) {
                 GameObject simpleHUD = LegacyResourcesAPI.Load<GameObject>("Prefabs/HUDSimple");
                 if (!simpleHUD.GetComponent<FallDamage>()) { simpleHUD.AddComponent<FallDamage>(); }
+                // The bar style is never built if the mode started disabled.
+                if (fallBarStyle.sprite == null) {
+                    HealthBarStyle defHBStyle = Addressables.LoadAssetAsync<HealthBarStyle>("RoR2/Base/Common/HUDHealthBar.asset").WaitForCompletion();
+                    defHBStyle.lowHealthOverStyle.baseColor = new Color(0.4f,0.4f,0.4f,1);
+                    fallBarStyle = new HealthBarStyle.BarStyle() {
+                        sprite = defHBStyle.cullBarStyle.sprite,
+                        imageType = defHBStyle.cullBarStyle.imageType,
+                        sizeDelta = defHBStyle.cullBarStyle.sizeDelta
+                    };
+                }
                 if (!hooked) {
                     IL.RoR2.UI.HealthBar.UpdateBarInfos += HealthBar_UpdateBarInfos;
                     hooked = true;

@@ -93,7 +93,7 @@ namespace QolElements
 			}
 			void OnDisable()
 			{
-				barAllocator.AllocateElements(0);
+				barAllocator?.AllocateElements(0);
 			}
 			bool fraility = false;
 			HealthBar.BarInfo fallinfo;
@@ -102,7 +102,7 @@ namespace QolElements
 				var body = bodyAttachment.attachedBody;
 				// Only the local player's own body gets the preview.
 				if (LocalUserManager.GetFirstLocalUser().cachedBody != body) return;
-				if ((healthBar && body.inventory ? body.inventory.GetItemCount(RoR2Content.Items.FallBoots) : 0) > 0 || (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0) {
+				if (!healthBar || (body.inventory ? body.inventory.GetItemCount(RoR2Content.Items.FallBoots) : 0) > 0 || (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0) {
 					fallinfo.enabled = false;
 					goto Render;
 				}
@@ -166,7 +166,7 @@ namespace QolElements
 					rectTransform.anchorMax = new Vector2(fallinfo.normalizedXMax, 1f);
 					rectTransform.anchoredPosition = Vector2.zero;
 					rectTransform.sizeDelta = new Vector2(fallinfo.sizeDelta * 0.5f + 1f, fallinfo.sizeDelta + 1f);
-				} else barAllocator.AllocateElements(0);
+				} else barAllocator?.AllocateElements(0);
 			}
 		}
 		class GenesisAddOn : MonoBehaviour

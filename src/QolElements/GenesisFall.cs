@@ -95,7 +95,7 @@ namespace QolElements
 			// Only the local player's own body gets a preview.
 			if (LocalUserManager.GetFirstLocalUser().cachedBody != body)
 				return;
-			if ((healthBar && body.inventory ? body.inventory.GetItemCount(RoR2Content.Items.FallBoots) : 0) <= 0
+			if (healthBar && (body.inventory ? body.inventory.GetItemCount(RoR2Content.Items.FallBoots) : 0) <= 0
 				&& (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) == CharacterBody.BodyFlags.None
 				&& Physics.Raycast(new Ray(body.footPosition, Vector3.down), out RaycastHit hit, 300, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
 			{
@@ -161,7 +161,7 @@ namespace QolElements
 				imageRectTransform.sizeDelta = new Vector2(fallinfo.sizeDelta * 0.5f + 1f, fallinfo.sizeDelta + 1f);
 			}
 			else
-				barAllocator.AllocateElements(0);
+				barAllocator?.AllocateElements(0);
 		}
 		[ConCommandAttribute(commandName = "lowhpthrescolor", flags = ConVarFlags.None, helpText = "aaa")]
 		static void LowHPThres(ConCommandArgs args)

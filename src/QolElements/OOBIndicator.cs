@@ -137,7 +137,7 @@ namespace QolElements
                 {
                     indicator.SetActive(true);
                     indicator.transform.position = hitSomething.point;
-                    indicator.transform.Rotate(Quaternion.FromToRotation(indicator.transform.forward, hitSomething.normal).eulerAngles);
+                    indicator.transform.Rotate(Quaternion.FromToRotation(indicator.transform.forward, hitSomething.normal).eulerAngles, Space.World);
                     spriter.color = new Color(0.5f, 0.5f, 1f, a);
 
                     // Alpha is reset after the colour is applied, so a new hit draws at the alpha
@@ -155,6 +155,10 @@ namespace QolElements
                 {
                     indicator.SetActive(false);
                 }
+            }
+            else if (indicator)
+            {
+                indicator.SetActive(false);
             }
         }
     }
