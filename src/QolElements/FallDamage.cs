@@ -6,7 +6,6 @@ using MonoMod.Cil;
 using System;
 using RoR2.UI;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using BepInEx.Configuration;
 
 namespace QolElements {
@@ -17,15 +16,14 @@ namespace QolElements {
         private HealthBar healthBar;
         private UIElementAllocator<Image> barAllocator;
         private HealthBar.BarInfo fallinfo;
-        private bool fraility;
+        private bool frailty;
         private static bool hooked;
 
         internal static void DoSetup() {
             if (QLConfig.genesisFallMode.Value != FallMode.Disabled) {
                 // Component is added to the prefab, so only HUDs instantiated afterwards get it.
                 LegacyResourcesAPI.Load<GameObject>("Prefabs/HUDSimple").AddComponent<FallDamage>();
-                AsyncOperationHandle<HealthBarStyle> asyncOptHB = Addressables.LoadAssetAsync<HealthBarStyle>("RoR2/Base/Common/HUDHealthBar.asset");
-                HealthBarStyle defHBStyle = asyncOptHB.WaitForCompletion();
+                HealthBarStyle defHBStyle = Addressables.LoadAssetAsync<HealthBarStyle>("RoR2/Base/Common/HUDHealthBar.asset").WaitForCompletion();
                 defHBStyle.lowHealthOverStyle.baseColor = new Color(0.4f,0.4f,0.4f,1);
                 fallBarStyle = new HealthBarStyle.BarStyle() {
                     sprite = defHBStyle.cullBarStyle.sprite,
@@ -97,7 +95,7 @@ namespace QolElements {
             if (Run.instance) {
                 // Frailty is decided once in Awake, from difficulty Eclipse 3 or higher or the
                 // frailty artifact; it is false when no run exists at that moment.
-                fraility = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3
+                frailty = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3
                         || RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.weakAssKneesArtifactDef);
             }
         }
@@ -117,23 +115,23 @@ namespace QolElements {
                 } else {
                     // Impact speed from v² = v0² − 2·g·d (gravity y is negative): falling at −20
                     // with 10 units to go under g −30 gives √(400+600) ≈ 31.6.
-                    float fallDistance=(float)Math.Sqrt(Math.Pow(body.characterMotor.velocity.y, 2)-2*Physics.gravity.y*Vector3.Distance(hit.point, body.footPosition));
-                    if (fallDistance>35) {
+                    float impactSpeed=(float)Math.Sqrt(Math.Pow(body.characterMotor.velocity.y, 2)-2*Physics.gravity.y*Vector3.Distance(hit.point, body.footPosition));
+                    if (impactSpeed>35) {
                         // Damage fraction grows past jump power plus 20: at speed 80 with jump 15
                         // this is 45/60 = 0.75 of max health, before armor.
-                        float heightDifference=Math.Max(fallDistance-body.jumpPower-20f, 0)/60;
-                        if (fraility) { heightDifference*=2; }
+                        float damageFraction=Math.Max(impactSpeed-body.jumpPower-20f, 0)/60;
+                        if (frailty) { damageFraction*=2; }
                         // Standard armor curve: armor 100 halves damage; negative armor −100 gives
                         // 2 − 0.5 = 1.5 times damage.
-                        float totalArmor=body.armor>=0 ? (1-(body.armor/(body.armor+100))) : (2-(100/(100-body.armor)));
+                        float armorMultiplier=body.armor>=0 ? (1-(body.armor/(body.armor+100))) : (2-(100/(100-body.armor)));
                         // Converted to a fraction of the full bar (health plus shield), after
                         // subtracting five per armor plate.
-                        heightDifference = (heightDifference*totalArmor*(body.maxHealth)/body.cursePenalty - healthBar.source.itemCounts.armorPlate*5)/(body.maxHealth+body.maxShield);
+                        damageFraction = (damageFraction*armorMultiplier*(body.maxHealth)/body.cursePenalty - healthBar.source.itemCounts.armorPlate*5)/(body.maxHealth+body.maxShield);
 
                         HealthComponent.HealthBarValues vals = healthBar.source.GetHealthBarValues();
                         // Floor of -1 keeps overflow bounded when confirm overflow is allowed;
                         // otherwise it is clamped to 0 below.
-                        fallinfo.normalizedXMin=Math.Max(vals.healthFraction+vals.shieldFraction+vals.barrierFraction-heightDifference, -1);
+                        fallinfo.normalizedXMin=Math.Max(vals.healthFraction+vals.shieldFraction+vals.barrierFraction-damageFraction, -1);
                         fallinfo.normalizedXMax=vals.healthFraction+vals.shieldFraction;
 
                         if (fallinfo.normalizedXMin<fallinfo.normalizedXMax) {

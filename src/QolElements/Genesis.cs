@@ -16,13 +16,13 @@ namespace QolElements
 		{
 			// The prefab is loaded synchronously so components can be added before any body spawns
 			// its attachment; every later attachment instance carries them.
-			GameObject vaggy = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/NovaOnLowHealth/VagrantNovaItemBodyAttachment.prefab").WaitForCompletion();
+			GameObject attachmentPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/NovaOnLowHealth/VagrantNovaItemBodyAttachment.prefab").WaitForCompletion();
 			if (GenesisTimer.genesisTextHud.enabled) 
 			{
 				genesisTextHud = GenesisTimer.genesisTextHud;
-				vaggy.AddComponent<GenesisAddOn>();
+				attachmentPrefab.AddComponent<GenesisAddOn>();
 			}
-			if (QLConfig.genesisFallMode.Value != FallMode.Disabled) vaggy.AddComponent<GenesisFall>();
+			if (QLConfig.genesisFallMode.Value != FallMode.Disabled) attachmentPrefab.AddComponent<GenesisFall>();
 			// Forces the low-health marker on for any observed body holding the item, after the
 			// game's own bar layout has run.
 			On.RoR2.UI.HealthBar.UpdateBarInfos += (orig, self) =>
@@ -85,17 +85,17 @@ namespace QolElements
 			}
 			void OnEnable()
 			{
-				bodyAttachment = base.GetComponent<NetworkedBodyAttachment>();
-				if (!(bool)bodyAttachment) log.error("Genesis: Failed to get body attachment");
+				bodyAttachment = GetComponent<NetworkedBodyAttachment>();
+				if (!bodyAttachment) log.error("Genesis: Failed to get body attachment");
 				// Fall damage counts double from Eclipse 3 or with the frailty artifact, which
 				// only changes at run start, so it is read once here.
-				if ((bool)Run.instance) fraility = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3 || RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.weakAssKneesArtifactDef);
+				if (Run.instance) frailty = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3 || RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.weakAssKneesArtifactDef);
 			}
 			void OnDisable()
 			{
 				barAllocator?.AllocateElements(0);
 			}
-			bool fraility = false;
+			bool frailty = false;
 			HealthBar.BarInfo fallinfo;
 			void FixedUpdate()
 			{
@@ -119,20 +119,20 @@ namespace QolElements
 
 					// Bar fraction lost before armour: speed 90 with jump power 15 gives (90 − 15
 					// − 20)/60 ≈ 0.92 of a full bar.
-					float numFiftiesOverTotal = Math.Max(fallVelocity - body.jumpPower - 20, 0f) / 60;
-					if (fraility)
-						numFiftiesOverTotal *= 2;
+					float damageFraction = Math.Max(fallVelocity - body.jumpPower - 20, 0f) / 60;
+					if (frailty)
+						damageFraction *= 2;
 					// Armour scales damage by 100/(100+armour) when positive and by 2 − 100/(100 −
 					// armour) when negative, so armour 100 halves it and −100 gives 1.5.
-					float dmgMod = body.armor >= 0f ? 1f - body.armor / (body.armor + 100f) : 2f - 100f / (100f - body.armor);
-					numFiftiesOverTotal = numFiftiesOverTotal * dmgMod / body.cursePenalty;
+					float armorMultiplier = body.armor >= 0f ? 1f - body.armor / (body.armor + 100f) : 2f - 100f / (100f - body.armor);
+					damageFraction = damageFraction * armorMultiplier / body.cursePenalty;
 					// Each armour plate removes a flat 5 damage, converted to a bar fraction
 					// against max health.
-					numFiftiesOverTotal -= healthBar.source.itemCounts.armorPlate * 5 / body.maxHealth;
+					damageFraction -= healthBar.source.itemCounts.armorPlate * 5 / body.maxHealth;
 					HealthComponent.HealthBarValues hb = healthBar.source.GetHealthBarValues();
 					// The loss is taken off the combined health, shield and barrier top but
 					// floored at −1, so the span may start left of the bar.
-					fallinfo.normalizedXMin = Math.Max(hb.healthFraction + hb.shieldFraction + hb.barrierFraction - numFiftiesOverTotal, -1);
+					fallinfo.normalizedXMin = Math.Max(hb.healthFraction + hb.shieldFraction + hb.barrierFraction - damageFraction, -1);
 					fallinfo.normalizedXMax = hb.healthFraction + hb.shieldFraction;
 					if (fallinfo.normalizedXMin < fallinfo.normalizedXMax) {
 						fallinfo.enabled = true;
@@ -176,10 +176,10 @@ namespace QolElements
 
 			void OnEnable ()
 			{
-				stateMachine = base.GetComponent<EntityStateMachine>();
-				if (!(bool)stateMachine) log.warning("Genesis: null stateMachine");
-				bodyAttachment = base.GetComponent<NetworkedBodyAttachment>();
-				if (!(bool)bodyAttachment) log.error("Genesis: Failed to get body attachment");
+				stateMachine = GetComponent<EntityStateMachine>();
+				if (!stateMachine) log.warning("Genesis: null stateMachine");
+				bodyAttachment = GetComponent<NetworkedBodyAttachment>();
+				if (!bodyAttachment) log.error("Genesis: Failed to get body attachment");
 			}
 			void FixedUpdate ()
 			{
@@ -193,31 +193,31 @@ namespace QolElements
 				// Age is subtracted so adding the state's total remaining chain gives seconds left
 				// until the next ready point.
 				float countdown = -state.fixedAge;
-				EntityStates.VagrantNovaItem.BaseVagrantNovaItemState vaggyState = state as EntityStates.VagrantNovaItem.BaseVagrantNovaItemState;
+				EntityStates.VagrantNovaItem.BaseVagrantNovaItemState novaState = state as EntityStates.VagrantNovaItem.BaseVagrantNovaItemState;
 				if (state is EntityStates.VagrantNovaItem.RechargeState)
-					countdown += Recharge(vaggyState);
+					countdown += Recharge(novaState);
 				else if (state is EntityStates.VagrantNovaItem.ChargeState)
-					countdown += Charge(vaggyState);
+					countdown += Charge(novaState);
 				else if (state is EntityStates.VagrantNovaItem.DetonateState)
-					countdown += Detonate(vaggyState as EntityStates.VagrantNovaItem.DetonateState);
+					countdown += Detonate(novaState as EntityStates.VagrantNovaItem.DetonateState);
 				else
 					countdown = 0;
 					
-				StringBuilder ng = new StringBuilder();
+				StringBuilder stringBuilder = new StringBuilder();
 				if (countdown <= 0) {
 					if (alpha > 0) {
 						// Fades "Ready" from 255 to zero in 340 fixed steps after the countdown
 						// ends.
-						alpha -= 12.75f / 17f;
-						ng.AppendFormat("<color=#999999{0:X2}>Ready</color>", (byte)alpha);
-					} else ng.Append("");
+						alpha -= 0.75f;
+						stringBuilder.AppendFormat("<color=#999999{0:X2}>Ready</color>", (byte)alpha);
+					} else stringBuilder.Append("");
 				} else {
 					alpha = 255;
 					// Blue channel fades as the countdown approaches 1.5 seconds, and one decimal
 					// place is shown below 3 seconds.
-					ng.AppendFormat("<color=#ffe5{0:X2}ff>{1}</color>", (byte)(Mathf.Clamp(15f * (countdown - 1.5f), 0f, 255f)), countdown < 3f ? countdown.ToString("0.0") : countdown.ToString("0"));
+					stringBuilder.AppendFormat("<color=#ffe5{0:X2}ff>{1}</color>", (byte)Mathf.Clamp(15f * (countdown - 1.5f), 0f, 255f), countdown < 3f ? countdown.ToString("0.0") : countdown.ToString("0"));
 				}
-				Genesis.genesisTextHud.UpdateText(ng);
+				Genesis.genesisTextHud.UpdateText(stringBuilder);
 			}
 			float alpha = 255;
 			float Recharge(EntityStates.VagrantNovaItem.BaseVagrantNovaItemState state)
@@ -251,12 +251,12 @@ namespace QolElements
 				Debug.LogWarning("Not enough args");
 				return;
 			}
-			float c1, c2, c3, c4;
-			if (!(float.TryParse(args[0], out c1) && float.TryParse(args[1], out c2) && float.TryParse(args[2], out c3) && float.TryParse(args[3], out c4))) {
+			float r, g, b, a;
+			if (!(float.TryParse(args[0], out r) && float.TryParse(args[1], out g) && float.TryParse(args[2], out b) && float.TryParse(args[3], out a))) {
 				Debug.LogWarning("Bad floats");
 				return;
 			}
-			TextHud.hud.healthBar.style.lowHealthOverStyle.baseColor = new Color(c1, c2, c3, c4);
+			TextHud.hud.healthBar.style.lowHealthOverStyle.baseColor = new Color(r, g, b, a);
 		}
 	}
 }

@@ -33,7 +33,7 @@ namespace QolElements
 			}
 		}
 		HealthBar _healthBar;
-		bool fraility = false;
+		bool frailty = false;
 		internal static void DoSetup(GameObject genesisPrefab)
 		{
 			if (QLConfig.genesisFallMode.Value == FallMode.Disabled)
@@ -76,7 +76,7 @@ namespace QolElements
 				log.error("Genesis: Failed to get body attachment");
 			// Fall damage is doubled at Eclipse 3 and above, or with the weak knees artifact.
 			if (Run.instance)
-				fraility = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3 || RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.weakAssKneesArtifactDef);
+				frailty = Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse3 || RunArtifactManager.instance.IsArtifactEnabled(RoR2Content.Artifacts.weakAssKneesArtifactDef);
 			CameraRigController.onCameraTargetChanged += ResetBar;
 		}
 		private void OnDisable()
@@ -106,19 +106,19 @@ namespace QolElements
 				{
 					// Damage as a fraction of max health: speed beyond jump power plus 20, per 60.
 					// At 80 speed with 15 jump power that is 45/60 = 0.75.
-					float fallArmor = Math.Max(velocity - body.jumpPower - 20, 0) / 60;
-					if (fraility)
-						fallArmor *= 2f;
+					float damageFraction = Math.Max(velocity - body.jumpPower - 20, 0) / 60;
+					if (frailty)
+						damageFraction *= 2f;
 					// Armor reduction: 100 armor keeps 1 − 100/200 = 0.5; −50 armor gives 2 −
 					// 100/150 ≈ 1.33, so damage grows.
-					float dr = body.armor >= 0 ? 1 - body.armor / (body.armor + 100) : 2 - 100 / (100 - body.armor);
+					float armorMultiplier = body.armor >= 0 ? 1 - body.armor / (body.armor + 100) : 2 - 100 / (100 - body.armor);
 					// Curse penalty shrinks max health, so the fraction grows; armor plates then
 					// remove a flat 5 per plate, scaled by max health.
-					fallArmor = fallArmor * dr / body.cursePenalty - (healthBar.source.itemCounts.armorPlate * 5) / body.maxHealth;
+					damageFraction = damageFraction * armorMultiplier / body.cursePenalty - (healthBar.source.itemCounts.armorPlate * 5) / body.maxHealth;
 					HealthComponent.HealthBarValues hbValues = healthBar.source.GetHealthBarValues();
 					// Start point is the total of health, shield and barrier minus the loss; the
 					// floor of −1 bounds how far the overflow bar may reach.
-					fallinfo.normalizedXMin = Math.Max(hbValues.healthFraction + hbValues.shieldFraction + hbValues.barrierFraction - fallArmor, -1f);
+					fallinfo.normalizedXMin = Math.Max(hbValues.healthFraction + hbValues.shieldFraction + hbValues.barrierFraction - damageFraction, -1f);
 					// The bar ends at health plus shield, so barrier is consumed first and never
 					// drawn as lost.
 					fallinfo.normalizedXMax = hbValues.healthFraction + hbValues.shieldFraction;
@@ -163,7 +163,7 @@ namespace QolElements
 			else
 				barAllocator?.AllocateElements(0);
 		}
-		[ConCommandAttribute(commandName = "lowhpthrescolor", flags = ConVarFlags.None, helpText = "aaa")]
+		[ConCommand(commandName = "lowhpthrescolor", flags = ConVarFlags.None, helpText = "aaa")]
 		static void LowHPThres(ConCommandArgs args)
 		{
 			// Needs four floats: red, green, blue, alpha.
