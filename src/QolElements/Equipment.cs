@@ -56,27 +56,26 @@ namespace QolElements {
                     // Only the first local user's own body auto-fires; other bodies and disallowed
                     // states fall back to the game's value.
                     if (currentMode == EquipMode.Normal || !isAllowed || self.gameObject != LocalUserManager.GetFirstLocalUser().cachedBodyObject) { return false; }
-                    float effectiveFrequency;
+                    float period;
                     if (currentMode == EquipMode.Hold) {
-                        effectiveFrequency = 1 / QLConfig.equipmentHoldFreq.Value;
+                        period = 1 / QLConfig.equipmentHoldFreq.Value;
                         // While the button is released the timer is primed to a full period, so
                         // the first held tick fires at once.
                         if (!self.inputBank.activateEquipment.down) {
-                            timer = effectiveFrequency;
+                            timer = period;
                             return false;
                         }
                     } else {
-                        effectiveFrequency = 1 / QLConfig.equipmentToggleFreq.Value;
+                        period = 1 / QLConfig.equipmentToggleFreq.Value;
                     }
                     timer += Time.fixedDeltaTime;
                     // Subtracting rather than resetting keeps the average rate exact; e.g. at 4
                     // per second the period is 0.25 s and leftover time carries over.
-                    if (timer >= effectiveFrequency) { timer -= effectiveFrequency; return true; }
+                    if (timer >= period) { timer -= period; return true; }
                     return false;
                 });
                 cursor.Emit(OpCodes.Or);
             } else { log.error("Failed EquipmentMode IL Hook: EquipmentSlot_FixedUpdate"); }
-            return;
         }
     }
 }

@@ -61,19 +61,19 @@ namespace QolElements
 
         private static void BossGroup_onBossGroupDefeatedServer(BossGroup self)
         {
-            int p = Run.instance.participatingPlayerCount;
-            // The base drop plus each bonus stack; with 2 players and 3 bonus stacks b is 4 and a
-            // is 8.
-            int b = 1 + self.bonusRewardCount;
-            int a = p * b;
+            int players = Run.instance.participatingPlayerCount;
+            // The base drop plus each bonus stack; with 2 players and 3 bonus stacks itemsEach is 4
+            // and totalItems is 8.
+            int itemsEach = 1 + self.bonusRewardCount;
+            int totalItems = players * itemsEach;
 
             // The message is sent only when both the player count and the per-player reward exceed
             // 1, and only for groups that scale rewards by player count.
-            if (p > 1 && b > 1 && self.scaleRewardsByPlayerCount)
+            if (players > 1 && itemsEach > 1 && self.scaleRewardsByPlayerCount)
             {
                 Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
-                    baseToken = $"{a} items over {p} players is <b>{b}</b> items each"
+                    baseToken = $"{totalItems} items over {players} players is <b>{itemsEach}</b> items each"
                 });
             }
         }

@@ -39,13 +39,13 @@ namespace QolElements
         private static void ToolbotStanceSwap_OnEnter(On.EntityStates.Toolbot.ToolbotStanceSwap.orig_OnEnter orig, ToolbotStanceSwap self)
         {
             self.baseDuration = retoolSpeed;
-            GenericSkill s = self.characterBody.skillLocator.specialBonusStockSkill;
+            GenericSkill skill = self.characterBody.skillLocator.specialBonusStockSkill;
             // Below 1.07 attack speed the slightly longer 0.53 s base cooldown applies, otherwise
             // 0.5 s.
-            s.skillDef.baseRechargeInterval = self.characterBody.attackSpeed < 1.07f ? newBaseCooldown : 0.5f;
+            skill.skillDef.baseRechargeInterval = self.characterBody.attackSpeed < 1.07f ? newBaseCooldown : 0.5f;
 
             // Recalculated before orig so the new interval applies to this swap.
-            s.RecalculateFinalRechargeInterval();
+            skill.RecalculateFinalRechargeInterval();
 
             orig(self);
         }

@@ -13,8 +13,8 @@ namespace QolElements
     {
         private static Sprite sprite;
         private static GameObject indicator;
-        private static SpriteRenderer spriter;
-        private float a = 1f;
+        private static SpriteRenderer spriteRenderer;
+        private float alpha = 1f;
         private HUD hud;
         private const float maxDistance = 20f;
 
@@ -66,10 +66,10 @@ namespace QolElements
 
             indicator = new GameObject("OOBISprite");
             indicator.layer = LayerIndex.uiWorldSpace.intVal;
-            spriter = indicator.AddComponent<SpriteRenderer>();
-            spriter.sprite = sprite;
+            spriteRenderer = indicator.AddComponent<SpriteRenderer>();
+            spriteRenderer.sprite = sprite;
             // Shrinks the sprite to 1% so a full-texture-sized sprite fits at world scale.
-            spriter.size *= 0.01f;
+            spriteRenderer.size *= 0.01f;
         }
 
         private void Awake()
@@ -109,11 +109,11 @@ namespace QolElements
                 Vector3 bot = body.corePosition + (Vector3.down * 1.0f);
 
                 bool hitOne = false;
-                RaycastHit hitSomething;
+                RaycastHit hit;
                 // The forward cast covers pickups too but counts only MapZone hits.
-                if (Physics.CapsuleCast(bot, top, 0.6f, dir, out hitSomething, maxDistance, LayerIndex.collideWithCharacterHullOnly.mask | LayerIndex.pickups.mask, QueryTriggerInteraction.Collide))
+                if (Physics.CapsuleCast(bot, top, 0.6f, dir, out hit, maxDistance, LayerIndex.collideWithCharacterHullOnly.mask | LayerIndex.pickups.mask, QueryTriggerInteraction.Collide))
                 {
-                    hitOne = hitSomething.collider.GetComponent<MapZone>();
+                    hitOne = hit.collider.GetComponent<MapZone>();
                 }
 
                 // The second cast runs back from 20 units ahead toward the player to find zone
@@ -126,30 +126,30 @@ namespace QolElements
                 {
                     // Of the two hits, the one closer to the player is kept; the back hit lies
                     // maxDistance - hitBack.distance from the start.
-                    if ((!hitOne) || (hitSomething.distance > (maxDistance - hitBack.distance)))
+                    if ((!hitOne) || (hit.distance > (maxDistance - hitBack.distance)))
                     {
                         hitOne = true;
-                        hitSomething = hitBack;
+                        hit = hitBack;
                     }
                 }
 
                 if (hitOne)
                 {
                     indicator.SetActive(true);
-                    indicator.transform.position = hitSomething.point;
-                    indicator.transform.Rotate(Quaternion.FromToRotation(indicator.transform.forward, hitSomething.normal).eulerAngles, Space.World);
-                    spriter.color = new Color(0.5f, 0.5f, 1f, a);
+                    indicator.transform.position = hit.point;
+                    indicator.transform.Rotate(Quaternion.FromToRotation(indicator.transform.forward, hit.normal).eulerAngles, Space.World);
+                    spriteRenderer.color = new Color(0.5f, 0.5f, 1f, alpha);
 
                     // Alpha is reset after the colour is applied, so a new hit draws at the alpha
                     // left from the previous tick.
-                    a = 1f;
+                    alpha = 1f;
                 }
-                else if (a > 0f)
+                else if (alpha > 0f)
                 {
                     //set alpha
-                    spriter.color = new Color(0.5f, 0.5f, 0.5f, a);
+                    spriteRenderer.color = new Color(0.5f, 0.5f, 0.5f, alpha);
                     // Fades over about 67 ticks at 0.015 per tick before the marker is hidden.
-                    a -= 0.015f;
+                    alpha -= 0.015f;
                 }
                 else
                 {

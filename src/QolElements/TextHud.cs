@@ -75,14 +75,14 @@ namespace QolElements
 			{
 				RectTransform rt = this.objhud.GetComponent<RectTransform>();
 				rt.anchoredPosition = position;
-				if (this.fontSize >= 0) this.textMesh.fontSize = (float)this.fontSize;
+				if (this.fontSize >= 0) this.textMesh.fontSize = this.fontSize;
 			}
 		}
 		public void Reconfigure(int fontsize)
 		{
 			this.fontSize = fontsize;
 			if (this.objhud)
-				if (this.fontSize >= 0) this.textMesh.fontSize = (float)this.fontSize;
+				if (this.fontSize >= 0) this.textMesh.fontSize = this.fontSize;
 		}
 		void InitHud()
 		{
@@ -100,7 +100,7 @@ namespace QolElements
 			this.textMesh.outlineColor = Color.black;
 			this.textMesh.fontSizeMin = 6;
 			// A negative font size keeps the component default.
-			if (this.fontSize >= 0) this.textMesh.fontSize = (float)this.fontSize;
+			if (this.fontSize >= 0) this.textMesh.fontSize = this.fontSize;
 			log.info("Started " + this.objname);
 		}
 	}
